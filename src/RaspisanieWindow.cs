@@ -1,0 +1,254 @@
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.UI.Dispatching;
+
+namespace CalendarWidget
+{
+    public class CalendarEvent
+    {
+        public DateTime Start { get; set; }
+        public DateTime End { get; set; }
+        public string Summary { get; set; } = "";
+        public bool IsAllDay { get; set; }
+        /// <summary>
+        /// Defaults to true, so an event is treated as organised by the user unless this is
+        /// cleared.
+        /// </summary>
+        public bool IsOrganizer { get; set; } = true;
+        public string? Location { get; set; }
+        public string? EventUri { get; set; }
+    }
+
+    /// <summary>Цветовая схема окна «Расписание».</summary>
+    public sealed class ColorScheme
+    {
+        public string Id { get; set; } = "";
+        public string Name { get; set; } = "";
+        /// <summary>Цвет окна (фон внутренней области).</summary>
+        public byte WindowR { get; set; }
+        public byte WindowG { get; set; }
+        public byte WindowB { get; set; }
+        /// <summary>Карточка: я организатор.</summary>
+        public byte CardOrganizerR { get; set; }
+        public byte CardOrganizerG { get; set; }
+        public byte CardOrganizerB { get; set; }
+        /// <summary>Карточка: я участник.</summary>
+        public byte CardParticipantR { get; set; }
+        public byte CardParticipantG { get; set; }
+        public byte CardParticipantB { get; set; }
+        /// <summary>Карточка: скоро.</summary>
+        public byte CardSoonR { get; set; }
+        public byte CardSoonG { get; set; }
+        public byte CardSoonB { get; set; }
+
+        public Windows.UI.Color WindowColor => ColorHelper.FromArgb(255, WindowR, WindowG, WindowB);
+        /// <summary>
+        /// Card colours are recomputed from the window colour on every read, so changing
+        /// WindowR/G/B also shifts all three card colours.
+        /// </summary>
+        public Windows.UI.Color CardOrganizerColor => EnhanceBy50Percent(WindowColor, ColorHelper.FromArgb(255, CardOrganizerR, CardOrganizerG, CardOrganizerB));
+        public Windows.UI.Color CardParticipantColor => EnhanceBy50Percent(WindowColor, ColorHelper.FromArgb(255, CardParticipantR, CardParticipantG, CardParticipantB));
+        public Windows.UI.Color CardSoonColor => EnhanceBy50Percent(WindowColor, ColorHelper.FromArgb(255, CardSoonR, CardSoonG, CardSoonB));
+
+        /// <summary>Усиливает заготовку в 2 раза относительно фона: result = background + 2 × (source − background). Золотого сечения не используется.</summary>
+        private static Windows.UI.Color EnhanceBy50Percent(Windows.UI.Color background, Windows.UI.Color source)
+        {
+            byte Channel(byte bg, byte src)
+            {
+                int diff = src - bg;
+                // Doubles the distance of the card colour from the window colour per channel.
+                // Example for the light scheme's organizer red: bg 249, src 232, diff −17, value
+                // 249 − 34 = 215.
+                int value = bg + (int)(diff * 2.0);
+                // Clamping is needed because doubling can push a channel past the byte range, e.g.
+                // dark "soon" red: 45 + 2 × 35 = 115 stays, but a source of 200 over bg 60 would
+                // give 340 and clamp to 255.
+                if (value < 0) value = 0;
+                if (value > 255) value = 255;
+                return (byte)value;
+            }
+            return ColorHelper.FromArgb(255, Channel(background.R, source.R), Channel(background.G, source.G), Channel(background.B, source.B));
+        }
+
+        /// <summary>
+        /// Fixed list of schemes; Id is the lookup key, Name is the label shown to the user.
+        /// </summary>
+        public static IReadOnlyList<ColorScheme> All { get; } = new List<ColorScheme>
+        {
+            // Светлая — фон #F9F5F0 (249,245,240)
+            new ColorScheme { Id = "light", Name = "Светлая (по умолчанию)",
+                WindowR = 249, WindowG = 245, WindowB = 240,
+                CardOrganizerR = 232, CardOrganizerG = 245, CardOrganizerB = 232,
+                CardParticipantR = 255, CardParticipantG = 252, CardParticipantB = 230,
+                CardSoonR = 255, CardSoonG = 240, CardSoonB = 200 },
+            // Песочная
+            new ColorScheme { Id = "sand", Name = "Песочная",
+                WindowR = 253, WindowG = 248, WindowB = 236,
+                CardOrganizerR = 245, CardOrganizerG = 235, CardOrganizerB = 210,
+                CardParticipantR = 255, CardParticipantG = 250, CardParticipantB = 225,
+                CardSoonR = 255, CardSoonG = 230, CardSoonB = 180 },
+            // Мятная
+            new ColorScheme { Id = "mint", Name = "Мятная",
+                WindowR = 240, WindowG = 252, WindowB = 248,
+                CardOrganizerR = 220, CardOrganizerG = 248, CardOrganizerB = 235,
+                CardParticipantR = 230, CardParticipantG = 252, CardParticipantB = 245,
+                CardSoonR = 200, CardSoonG = 255, CardSoonB = 230 },
+            // Лаванда
+            new ColorScheme { Id = "lavender", Name = "Лаванда",
+                WindowR = 248, WindowG = 245, WindowB = 255,
+                CardOrganizerR = 235, CardOrganizerG = 228, CardOrganizerB = 252,
+                CardParticipantR = 245, CardParticipantG = 240, CardParticipantB = 255,
+                CardSoonR = 220, CardSoonG = 210, CardSoonB = 255 },
+            // Персиковая
+            new ColorScheme { Id = "peach", Name = "Персиковая",
+                WindowR = 255, WindowG = 248, WindowB = 240,
+                CardOrganizerR = 255, CardOrganizerG = 235, CardOrganizerB = 218,
+                CardParticipantR = 255, CardParticipantG = 242, CardParticipantB = 228,
+                CardSoonR = 255, CardSoonG = 218, CardSoonB = 185 },
+            // Небесная
+            new ColorScheme { Id = "sky", Name = "Небесная",
+                WindowR = 240, WindowG = 248, WindowB = 255,
+                CardOrganizerR = 220, CardOrganizerG = 238, CardOrganizerB = 252,
+                CardParticipantR = 235, CardParticipantG = 245, CardParticipantB = 255,
+                CardSoonR = 180, CardSoonG = 220, CardSoonB = 255 },
+            // Серая
+            new ColorScheme { Id = "gray", Name = "Серая",
+                WindowR = 248, WindowG = 248, WindowB = 248,
+                CardOrganizerR = 235, CardOrganizerG = 240, CardOrganizerB = 235,
+                CardParticipantR = 242, CardParticipantG = 242, CardParticipantB = 242,
+                CardSoonR = 220, CardSoonG = 225, CardSoonB = 230 },
+            // Сливки
+            new ColorScheme { Id = "cream", Name = "Сливки",
+                WindowR = 255, WindowG = 253, WindowB = 248,
+                CardOrganizerR = 250, CardOrganizerG = 248, CardOrganizerB = 240,
+                CardParticipantR = 255, CardParticipantG = 252, CardParticipantB = 245,
+                CardSoonR = 255, CardSoonG = 245, CardSoonB = 220 },
+            // Лесная
+            new ColorScheme { Id = "forest", Name = "Лесная",
+                WindowR = 242, WindowG = 248, WindowB = 242,
+                CardOrganizerR = 225, CardOrganizerG = 242, CardOrganizerB = 225,
+                CardParticipantR = 238, CardParticipantG = 248, CardParticipantB = 235,
+                CardSoonR = 200, CardSoonG = 230, CardSoonB = 200 },
+            // Розовая
+            new ColorScheme { Id = "rose", Name = "Розовая",
+                WindowR = 255, WindowG = 248, WindowB = 250,
+                CardOrganizerR = 255, CardOrganizerG = 232, CardOrganizerB = 238,
+                CardParticipantR = 255, CardParticipantG = 240, CardParticipantB = 245,
+                CardSoonR = 255, CardSoonG = 218, CardSoonB = 228 },
+            // Тёмная
+            new ColorScheme { Id = "dark", Name = "Тёмная",
+                WindowR = 45, WindowG = 45, WindowB = 48,
+                CardOrganizerR = 55, CardOrganizerG = 65, CardOrganizerB = 55,
+                CardParticipantR = 60, CardParticipantG = 60, CardParticipantB = 55,
+                CardSoonR = 80, CardSoonG = 70, CardSoonB = 50 }
+        };
+    }
+
+    /// <summary>
+    /// Сохранение учётных данных (Яндекс): шифрование через DPAPI (ProtectedData).
+    /// Основной путь — %LocalAppData%\Packages\{FamilyName}\LocalState; без identity — %LocalAppData%\CalendarWidget.
+    /// При отсутствии файла пароля читает из каталога exe: строка 1 — логин, строка 2 — пароль (старый формат).
+    /// </summary>
+    public static class CredentialsService
+    {
+        private static string CredentialsPath => AppPaths.CredentialsPath;
+        public const string PasswordFileName = "password.txt";
+        private const string CredentialsFileName = "raspisanie_credentials.dat";
+        /// <summary>
+        /// Entropy must match between Save and Load; changing this string makes every previously
+        /// saved file undecryptable.
+        /// </summary>
+        private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("CalendarWidget.CalDAV.v1");
+
+        /// <summary>
+        /// Загружает логин и пароль: сначала зашифрованный файл, иначе password.txt (2 строки).
+        /// </summary>
+        public static (string? Email, string? Password) Load()
+        {
+            try
+            {
+                string path = CredentialsPath;
+                if (File.Exists(path))
+                {
+                    byte[] file = File.ReadAllBytes(path);
+                    // Only the same Windows user can decrypt; a file copied from another account
+                    // or machine throws here and falls through to password.txt.
+                    byte[] decrypted = ProtectedData.Unprotect(file, Entropy, DataProtectionScope.CurrentUser);
+                    string content = Encoding.UTF8.GetString(decrypted);
+                    // Format is email, a single '\n', then the password; the password is taken
+                    // verbatim after the first newline, so it may itself contain newlines or
+                    // spaces.
+                    int i = content.IndexOf('\n');
+                    string email = i >= 0 ? content.AsSpan(0, i).Trim().ToString() : content.Trim();
+                    // A file with no newline yields an empty password and is treated as missing,
+                    // so loading continues with password.txt.
+                    string pass = i >= 0 ? content.Substring(i + 1) : "";
+                    if (!string.IsNullOrEmpty(email) && !string.IsNullOrEmpty(pass))
+                        return (email, pass);
+                }
+            }
+            catch { }
+
+            try
+            {
+                // Fallback file sits next to the executable: line 1 is the login, line 2 the
+                // password, both trimmed, unlike the encrypted format.
+                string txtPath = Path.Combine(AppContext.BaseDirectory, PasswordFileName);
+                if (!File.Exists(txtPath))
+                    return (null, null);
+                string[] lines = File.ReadAllLines(txtPath, Encoding.UTF8);
+                string? email = lines.Length > 0 ? lines[0].Trim() : null;
+                string? password = lines.Length > 1 ? lines[1].Trim() : null;
+                // Either value empty means no usable credentials; the caller gets (null, null)
+                // rather than a half-filled pair.
+                if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
+                    return (null, null);
+                return (email, password);
+            }
+            catch
+            {
+                return (null, null);
+            }
+        }
+
+        /// <summary>
+        /// Сохраняет логин и пароль в зашифрованный файл (SafePath — при упакованном приложении в %LocalAppData%\Packages\...\LocalState).
+        /// Вызывать при запуске виджета.
+        /// </summary>
+        public static void Save(string email, string password)
+        {
+            // Blank input is ignored so an existing stored file is never overwritten with nothing.
+            if (string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(password)) return;
+            try
+            {
+                // Only the email is trimmed; the password is stored exactly as given so it
+                // round-trips through Load unchanged.
+                string content = email.Trim() + "\n" + password;
+                byte[] plain = Encoding.UTF8.GetBytes(content);
+                byte[] cipher = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
+                // Writes to AppPaths.PreferredPath, while Load and HasStoredCredentials read
+                // AppPaths.CredentialsPath; both must resolve to the same file for a saved login
+                // to be found.
+                string pathToWrite = AppPaths.PreferredPath(CredentialsFileName);
+                File.WriteAllBytes(pathToWrite, cipher);
+            }
+            catch { }
+        }
+
+        /// <summary>Есть ли сохранённый файл с учётными данными.</summary>
+        public static bool HasStoredCredentials()
+        {
+            // Reports only that the file exists, not that it decrypts or holds both values.
+            try { return File.Exists(CredentialsPath); } catch { return false; }
+        }
+    }
+}

@@ -269,4 +269,12 @@ namespace CalendarWidget
         private static int NormalizeListFontSize(int size)
             => size is 12 or 14 or 16 ? size : 14;
     }
+
+    /// <summary>Какие события показывает главное окно (AppSettings.EventFilter).</summary>
+    public enum EventFilterMode
+    {
+        All = 0,
+        OrganizerOnly = 1,
+        ParticipantOnly = 2
+    }
 }

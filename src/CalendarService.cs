@@ -179,16 +179,16 @@ public class CalendarService
                     if (cal?.Events == null) continue;
                     // GetOccurrences expands recurring events, so one .ics can yield several
                     // entries within the range.
-                    foreach (var occ in cal.GetOccurrences(rangeStart, rangeEnd))
+                    foreach (var occ in cal.GetOccurrences(new CalDateTime(rangeStart.ToUniversalTime())).TakeWhileBefore(new CalDateTime(rangeEnd.ToUniversalTime())))
                     {
                         try
                         {
                             if (occ.Source is not Ical.Net.CalendarComponents.CalendarEvent ev) continue;
-                            var start = occ.Period.StartTime?.AsSystemLocal ?? occ.Period.StartTime?.AsUtc ?? default;
+                            var start = AsSystemLocal(occ.Period.StartTime) ?? default;
                             // The end falls back through the occurrence end, the event end and
                             // finally the event start, so an event with no end is treated as zero
                             // length.
-                            var end = occ.Period.EndTime?.AsSystemLocal ?? occ.Period.EndTime?.AsUtc ?? ev.End?.AsSystemLocal ?? ev.End?.AsUtc ?? ev.Start?.AsSystemLocal ?? ev.Start?.AsUtc ?? default;
+                            var end = AsSystemLocal(occ.Period.EffectiveEndTime) ?? AsSystemLocal(ev.End) ?? AsSystemLocal(ev.Start) ?? default;
                             // An occurrence with no start time cannot be placed on a day and is
                             // skipped.
                             if (start == default) continue;
@@ -231,6 +231,12 @@ public class CalendarService
         }
         return list;
     }
+
+    /// <summary>
+    /// A floating time (no TZID, no Z) is taken as system local time; any other is given in UTC.
+    /// </summary>
+    private static DateTime? AsSystemLocal(CalDateTime? time)
+        => time == null ? null : time.IsFloating ? DateTime.SpecifyKind(time.Value, DateTimeKind.Local) : time.AsUtc;
 
     /// <summary>
     /// Reads a public string property named Uri by reflection; any other type or a missing property
@@ -530,19 +536,15 @@ public class CalendarService
                     // With several events in the resource, the last shifted start is the one
                     // checked after the PUT.
                     expectedNewStart = newStart;
-                    // The new CalDateTime is created from the shifted value, and the original TZID
-                    // is copied back onto it so it keeps the same zone.
-                    var newStartDt = new CalDateTime(newStart);
-                    if (!string.IsNullOrEmpty(ev.Start.TzId))
-                        newStartDt.TzId = ev.Start.TzId;
+                    // The new CalDateTime is created from the shifted value in the original TZID,
+                    // so it keeps the same zone.
+                    var newStartDt = new CalDateTime(newStart, ev.Start.TzId);
                     ev.Start = newStartDt;
                     Log($"UpdateEventTimes: DTSTART было {s:O} -> стало {newStart:O} (TzId={ev.Start.TzId})");
                 }
                 if (ev.End != null)
                 {
-                    var newEnd = new CalDateTime(ev.End.Value + offset);
-                    if (!string.IsNullOrEmpty(ev.End.TzId))
-                        newEnd.TzId = ev.End.TzId;
+                    var newEnd = new CalDateTime(ev.End.Value + offset, ev.End.TzId);
                     ev.End = newEnd;
                 }
             }

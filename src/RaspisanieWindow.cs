@@ -10,6 +10,8 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.UI.Dispatching;
+using Microsoft.UI.Text;
+using System.Runtime.InteropServices;
 
 namespace CalendarWidget
 {
@@ -249,6 +251,248 @@ namespace CalendarWidget
         {
             // Reports only that the file exists, not that it decrypts or holds both values.
             try { return File.Exists(CredentialsPath); } catch { return false; }
+        }
+    }
+
+    /// <summary>
+    /// Главное окно «Расписание»: события на сегодня и завтра карточками, фильтр, статус и вход в
+    /// настройки. Правила карточки вынесены в статические члены, чтобы их можно было проверить без окна.
+    /// </summary>
+    public sealed class MainWindow : Window
+    {
+        private static readonly TimeSpan SoonWindow = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan RefreshInterval = TimeSpan.FromMinutes(5);
+
+        private readonly CalendarService _calendarService = new();
+        private readonly Grid _root;
+        private readonly ComboBox _filterCombo;
+        private readonly TextBlock _statusText;
+        private readonly StackPanel _listPanel;
+        private readonly DispatcherQueueTimer _refreshTimer;
+        private readonly DispatcherQueueTimer _tickTimer;
+        private List<CalendarEvent> _events = new();
+        private bool _fetching;
+
+        public MainWindow()
+        {
+            AppSettings.Load();
+            Title = AppPaths.DisplayName;
+
+            var header = new StackPanel { Spacing = 6, Margin = new Thickness(12, 12, 12, 6) };
+            var controls = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            // Items follow EventFilterMode: index = (int)mode.
+            _filterCombo = new ComboBox { MinWidth = 160 };
+            _filterCombo.Items.Add("Все");
+            _filterCombo.Items.Add("Я организатор");
+            _filterCombo.Items.Add("С участниками");
+            _filterCombo.SelectedIndex = (int)AppSettings.EventFilter;
+            _filterCombo.SelectionChanged += (_, _) =>
+            {
+                var mode = (EventFilterMode)Math.Max(0, _filterCombo.SelectedIndex);
+                if (mode == AppSettings.EventFilter)
+                    return;
+                AppSettings.EventFilter = mode;
+                AppSettings.Save();
+            };
+            var settingsButton = new Button { Content = "Настройки" };
+            settingsButton.Click += (_, _) => new SettingsWindow().Activate();
+            controls.Children.Add(_filterCombo);
+            controls.Children.Add(settingsButton);
+            header.Children.Add(controls);
+            _statusText = new TextBlock { Opacity = 0.8, TextWrapping = TextWrapping.Wrap };
+            header.Children.Add(_statusText);
+
+            _listPanel = new StackPanel { Margin = new Thickness(12, 6, 12, 12) };
+            var scroll = new ScrollViewer { Content = _listPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+
+            _root = new Grid();
+            _root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            Grid.SetRow(scroll, 1);
+            _root.Children.Add(header);
+            _root.Children.Add(scroll);
+            Content = _root;
+
+            ApplyLook();
+            // The cache gives a list at once, before the network answers (or when it is offline).
+            var cached = CalendarCacheService.TryLoad();
+            if (cached != null)
+                _events = cached;
+            Render();
+
+            _refreshTimer = DispatcherQueue.CreateTimer();
+            _refreshTimer.Interval = RefreshInterval;
+            _refreshTimer.Tick += async (_, _) => await RefreshAsync();
+            _refreshTimer.Start();
+            // Re-renders so a card turns "soon" when its time comes.
+            _tickTimer = DispatcherQueue.CreateTimer();
+            _tickTimer.Interval = TimeSpan.FromSeconds(30);
+            _tickTimer.Tick += (_, _) => Render();
+            _tickTimer.Start();
+
+            AppSettings.SettingsSaved += OnSettingsSaved;
+            Closed += (_, _) =>
+            {
+                AppSettings.SettingsSaved -= OnSettingsSaved;
+                _refreshTimer.Stop();
+                _tickTimer.Stop();
+            };
+            _ = RefreshAsync();
+        }
+
+        /// <summary>The event starts within the next 5 minutes (an event already started is not "soon").</summary>
+        public static bool IsSoon(CalendarEvent ev, DateTime now)
+            => ev.Start >= now && ev.Start - now <= SoonWindow;
+
+        /// <summary>Whether the filter keeps the event: all, only those I organise, or only the others.</summary>
+        public static bool PassesFilter(CalendarEvent ev, EventFilterMode mode) => mode switch
+        {
+            EventFilterMode.OrganizerOnly => ev.IsOrganizer,
+            EventFilterMode.ParticipantOnly => !ev.IsOrganizer,
+            _ => true
+        };
+
+        /// <summary>
+        /// SettingsSaved is raised under the settings lock and from whichever code saved, so the
+        /// work is queued on this window's thread.
+        /// </summary>
+        private void OnSettingsSaved()
+        {
+            DispatcherQueue.TryEnqueue(() =>
+            {
+                if (_filterCombo.SelectedIndex != (int)AppSettings.EventFilter)
+                    _filterCombo.SelectedIndex = (int)AppSettings.EventFilter;
+                ApplyLook();
+                Render();
+                // The credentials may have changed with the settings.
+                _ = RefreshAsync();
+            });
+        }
+
+        private async Task RefreshAsync()
+        {
+            if (_fetching)
+                return;
+            var (email, password) = CredentialsService.Load();
+            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
+            {
+                _statusText.Text = "Введите логин и пароль приложения в «Настройки».";
+                return;
+            }
+
+            _fetching = true;
+            try
+            {
+                _statusText.Text = "Обновление…";
+                var (success, events) = await _calendarService.GetTodaysEventsAsync(email, password);
+                if (success && events != null)
+                {
+                    _events = events;
+                    CalendarCacheService.Save(events);
+                    _statusText.Text = $"Обновлено в {DateTime.Now:HH:mm}";
+                    Render();
+                }
+                else
+                {
+                    // What is shown stays: the cached or last fetched list.
+                    _statusText.Text = _calendarService.LastError ?? "Не удалось получить события.";
+                }
+            }
+            finally
+            {
+                _fetching = false;
+            }
+        }
+
+        private void Render()
+        {
+            _listPanel.Children.Clear();
+            var now = DateTime.Now;
+            var today = DateTime.Today;
+            var scheme = AppSettings.GetScheme();
+            var filter = AppSettings.EventFilter;
+            int fontSize = AppSettings.ListFontSize;
+            int density = AppSettings.ListDensity;
+            double padding = density switch { 0 => 6, 2 => 14, _ => 10 };
+            _listPanel.Spacing = density switch { 0 => 2, 2 => 10, _ => 6 };
+
+            foreach (var (title, day) in new[] { ("Сегодня", today), ("Завтра", today.AddDays(1)) })
+            {
+                _listPanel.Children.Add(new TextBlock
+                {
+                    Text = title,
+                    FontSize = fontSize + 2,
+                    FontWeight = FontWeights.SemiBold,
+                    Margin = new Thickness(0, padding / 2, 0, 0)
+                });
+                // An event that began before today and is still running is listed under today.
+                var dayEvents = _events
+                    .Where(e => PassesFilter(e, filter) && (e.End > today || e.Start >= today)
+                                && (e.Start < today ? today : e.Start.Date) == day)
+                    .OrderBy(e => e.Start)
+                    .ToList();
+                if (dayEvents.Count == 0)
+                {
+                    _listPanel.Children.Add(new TextBlock { Text = "Нет событий", FontSize = fontSize, Opacity = 0.6 });
+                    continue;
+                }
+
+                foreach (var ev in dayEvents)
+                    _listPanel.Children.Add(CreateCard(ev, scheme, now, fontSize, padding));
+            }
+        }
+
+        private Border CreateCard(CalendarEvent ev, ColorScheme scheme, DateTime now, int fontSize, double padding)
+        {
+            var color = IsSoon(ev, now) ? scheme.CardSoonColor
+                : ev.IsOrganizer ? scheme.CardOrganizerColor
+                : scheme.CardParticipantColor;
+            var text = new StackPanel { Spacing = 2 };
+            text.Children.Add(new TextBlock
+            {
+                Text = ev.IsAllDay ? "Весь день" : $"{ev.Start:HH:mm}–{ev.End:HH:mm}",
+                FontSize = fontSize,
+                FontWeight = FontWeights.SemiBold
+            });
+            text.Children.Add(new TextBlock { Text = ev.Summary, FontSize = fontSize, TextWrapping = TextWrapping.Wrap });
+            if (!string.IsNullOrEmpty(ev.Location))
+                text.Children.Add(new TextBlock { Text = ev.Location, FontSize = fontSize - 2, Opacity = 0.75, TextWrapping = TextWrapping.Wrap });
+
+            return new Border
+            {
+                Background = new SolidColorBrush(color),
+                CornerRadius = new CornerRadius(6),
+                Padding = new Thickness(padding),
+                Child = text
+            };
+        }
+
+        private void ApplyLook()
+        {
+            _root.Background = new SolidColorBrush(AppSettings.GetScheme().WindowColor);
+            _root.RequestedTheme = AppSettings.UseDarkTheme ? ElementTheme.Dark : ElementTheme.Light;
+            if (AppWindow.Presenter is OverlappedPresenter presenter)
+                presenter.IsAlwaysOnTop = AppSettings.AlwaysOnTop;
+            SetWindowOpacity(AppSettings.Opacity);
+        }
+
+        private const int GWL_EXSTYLE = -20;
+        private const int WS_EX_LAYERED = 0x00080000;
+        private const uint LWA_ALPHA = 0x00000002;
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool SetLayeredWindowAttributes(IntPtr hWnd, uint crKey, byte bAlpha, uint dwFlags);
+
+        /// <summary>The whole window, frame included, becomes translucent as a layered window.</summary>
+        private void SetWindowOpacity(double opacity)
+        {
+            var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
+            SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE) | WS_EX_LAYERED);
+            SetLayeredWindowAttributes(hwnd, 0, (byte)Math.Round(opacity * 255), LWA_ALPHA);
         }
     }
 }

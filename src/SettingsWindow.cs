@@ -46,7 +46,7 @@ public sealed class SettingsWindow : Window
 
         _emailBox = new TextBox
         {
-            Text = current.email ?? "",
+            Text = current.Email ?? "",
             PlaceholderText = "example@yandex.ru",
             Margin = new Thickness(0, 0, 0, 16)
         };
@@ -362,7 +362,7 @@ public sealed class SettingsWindow : Window
         if (string.IsNullOrEmpty(password))
         {
             var cur = CredentialsService.Load();
-            password = cur.password ?? "";
+            password = cur.Password ?? "";
         }
 
         // Credentials are saved only when an email is given. A blank email leaves the stored

@@ -34,7 +34,10 @@ namespace CalendarWidget
             public bool UseDarkTheme { get; set; } = false;
             public int ListFontSize { get; set; } = 14;
             public int ListDensity { get; set; } = 1;
+            public string CalDavUrl { get; set; } = DefaultCalDavUrl;
         }
+
+        private const string DefaultCalDavUrl = "https://caldav.yandex.ru/";
 
         private static string SettingsPath => AppPaths.SettingsPath;
 
@@ -130,6 +133,13 @@ namespace CalendarWidget
             set { lock (_lock) _data.ListDensity = Math.Clamp(value, 0, 2); }
         }
 
+        /// <summary>Адрес CalDAV-сервера (по умолчанию Яндекс); пусто — адрес по умолчанию.</summary>
+        public static string CalDavUrl
+        {
+            get { lock (_lock) return NormalizeUrl(_data.CalDavUrl, DefaultCalDavUrl); }
+            set { lock (_lock) _data.CalDavUrl = NormalizeUrl(value, DefaultCalDavUrl); }
+        }
+
         /// <summary>
         /// Ids match case-insensitively. An unknown id falls back to ColorScheme.All[0], so that
         /// list must not be empty.
@@ -195,6 +205,7 @@ namespace CalendarWidget
             _data.UseDarkTheme = loaded.UseDarkTheme;
             _data.ListFontSize = NormalizeListFontSize(loaded.ListFontSize);
             _data.ListDensity = Math.Clamp(loaded.ListDensity, 0, 2);
+            _data.CalDavUrl = NormalizeUrl(loaded.CalDavUrl, DefaultCalDavUrl);
         }
 
         public static void Save()
@@ -268,6 +279,9 @@ namespace CalendarWidget
 
         private static int NormalizeListFontSize(int size)
             => size is 12 or 14 or 16 ? size : 14;
+
+        private static string NormalizeUrl(string? url, string fallback)
+            => string.IsNullOrWhiteSpace(url) ? fallback : url.Trim();
     }
 
     /// <summary>Какие события показывает главное окно (AppSettings.EventFilter).</summary>

@@ -342,7 +342,7 @@ public class CalendarService
         try
         {
             Log("=== Запрос расписания на сегодня ===");
-            var uri = new Uri("https://caldav.yandex.ru/");
+            var uri = new Uri(AppSettings.CalDavUrl);
             try
             {
                 _client = new CalDAV.NET.Client(uri, email, password);
@@ -402,7 +402,7 @@ public class CalendarService
             if (basePath.IndexOf("/principals/", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 Log("Обнаружен principal URL, запрашиваем calendar-home-set...");
-                var baseUrl = "https://caldav.yandex.ru";
+                var baseUrl = AppSettings.CalDavUrl.TrimEnd('/');
                 var discoveredUrls = await DiscoverCalendarUrlsAsync(baseUrl, basePath, email, password);
                 Log($"Обнаружено URL календарей: {discoveredUrls.Count}");
                 foreach (var calendarPath in discoveredUrls)

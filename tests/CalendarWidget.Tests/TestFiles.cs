@@ -21,3 +21,15 @@ internal static class TestFiles
     public static void Write(string name, string text)
         => File.WriteAllText(Path.Combine(AppContext.BaseDirectory, name), text, Encoding.UTF8);
 }
+
+internal static class Loopback
+{
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}

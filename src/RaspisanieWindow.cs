@@ -262,6 +262,8 @@ namespace CalendarWidget
     {
         private static readonly TimeSpan SoonWindow = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan RefreshInterval = TimeSpan.FromMinutes(5);
+        /// <summary>How long after its start the start tone is still due, so a tick every 30 s meets it.</summary>
+        private static readonly TimeSpan StartToneWindow = TimeSpan.FromMinutes(1);
 
         private readonly CalendarService _calendarService = new();
         private readonly Grid _root;
@@ -272,6 +274,10 @@ namespace CalendarWidget
         private readonly DispatcherQueueTimer _tickTimer;
         private List<CalendarEvent> _events = new();
         private bool _fetching;
+        /// <summary>Reminders already played, by event and due moment, so a re-fetch does not repeat them.</summary>
+        private readonly HashSet<string> _playedReminders = new();
+        /// <summary>Local postponements of reminders, by event, where the server did not keep a move.</summary>
+        private readonly Dictionary<string, TimeSpan> _postponements = new();
 
         public MainWindow()
         {
@@ -324,10 +330,14 @@ namespace CalendarWidget
             _refreshTimer.Interval = RefreshInterval;
             _refreshTimer.Tick += async (_, _) => await RefreshAsync();
             _refreshTimer.Start();
-            // Re-renders so a card turns "soon" when its time comes.
+            // Plays the reminders that are due and re-renders, so a card turns "soon" when its time comes.
             _tickTimer = DispatcherQueue.CreateTimer();
             _tickTimer.Interval = TimeSpan.FromSeconds(30);
-            _tickTimer.Tick += (_, _) => Render();
+            _tickTimer.Tick += (_, _) =>
+            {
+                PlayDueReminders();
+                Render();
+            };
             _tickTimer.Start();
 
             AppSettings.SettingsSaved += OnSettingsSaved;
@@ -351,6 +361,64 @@ namespace CalendarWidget
             EventFilterMode.ParticipantOnly => !ev.IsOrganizer,
             _ => true
         };
+
+        /// <summary>
+        /// The reminder due for an event of today at a moment, with the moment it is due for: the
+        /// «скоро» tone within 5 minutes before the start, the organiser's or participant's tone in the
+        /// first minute from the start; null otherwise, for an all-day event, or while sounds are off.
+        /// A local postponement moves the start the reminders are counted from.
+        /// </summary>
+        public static (string SoundId, DateTime DueAt)? DueReminder(CalendarEvent ev, DateTime now, TimeSpan postponement)
+        {
+            var start = ev.Start + postponement;
+            if (!AppSettings.SoundsEnabled || ev.IsAllDay || start.Date != now.Date)
+                return null;
+            if (now >= start - SoonWindow && now < start)
+                return (AppSettings.SoonSoundId, start - SoonWindow);
+            if (now >= start && now < start + StartToneWindow)
+                return (ev.IsOrganizer ? AppSettings.OrganizerSoundId : AppSettings.ParticipantSoundId, start);
+            return null;
+        }
+
+        private static string EventKey(CalendarEvent ev) => $"{ev.EventUri}|{ev.Summary}|{ev.Start:O}";
+
+        private void PlayDueReminders()
+        {
+            var now = DateTime.Now;
+            foreach (var ev in _events)
+            {
+                var key = EventKey(ev);
+                var due = DueReminder(ev, now, _postponements.GetValueOrDefault(key));
+                if (due is { } reminder && _playedReminders.Add($"{key}|{reminder.DueAt:O}"))
+                    SoundService.PlayPresetAsync(reminder.SoundId);
+            }
+        }
+
+        /// <summary>
+        /// Moves the event on the server; where that fails, its reminders are postponed here by the
+        /// same offset instead.
+        /// </summary>
+        private async Task MoveEventAsync(CalendarEvent ev, TimeSpan offset)
+        {
+            var (email, password) = CredentialsService.Load();
+            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password) || ev.EventUri == null)
+            {
+                _statusText.Text = "Введите логин и пароль приложения в «Настройки».";
+                return;
+            }
+
+            var (success, error) = await _calendarService.UpdateEventTimesAsync(email, password, ev.EventUri, offset);
+            if (success)
+            {
+                await RefreshAsync();
+                _statusText.Text = $"«{ev.Summary}» перенесено на {offset.TotalMinutes:0} мин.";
+                return;
+            }
+
+            var key = EventKey(ev);
+            _postponements[key] = _postponements.GetValueOrDefault(key) + offset;
+            _statusText.Text = error ?? "Не удалось перенести событие.";
+        }
 
         /// <summary>
         /// SettingsSaved is raised under the settings lock and from whichever code saved, so the
@@ -457,6 +525,18 @@ namespace CalendarWidget
             text.Children.Add(new TextBlock { Text = ev.Summary, FontSize = fontSize, TextWrapping = TextWrapping.Wrap });
             if (!string.IsNullOrEmpty(ev.Location))
                 text.Children.Add(new TextBlock { Text = ev.Location, FontSize = fontSize - 2, Opacity = 0.75, TextWrapping = TextWrapping.Wrap });
+            // Only an event I organise, reached as a server resource, can be moved.
+            if (ev.IsOrganizer && !string.IsNullOrEmpty(ev.EventUri))
+            {
+                var menu = new MenuFlyout();
+                foreach (var minutes in new[] { 5, 10, 15 })
+                {
+                    var item = new MenuFlyoutItem { Text = $"на {minutes} мин" };
+                    item.Click += async (_, _) => await MoveEventAsync(ev, TimeSpan.FromMinutes(minutes));
+                    menu.Items.Add(item);
+                }
+                text.Children.Add(new Button { Content = "Отложить", Flyout = menu, FontSize = fontSize - 2, Margin = new Thickness(0, 4, 0, 0) });
+            }
 
             return new Border
             {

@@ -35,9 +35,11 @@ namespace CalendarWidget
             public int ListFontSize { get; set; } = 14;
             public int ListDensity { get; set; } = 1;
             public string CalDavUrl { get; set; } = DefaultCalDavUrl;
+            public string WeatherUrl { get; set; } = DefaultWeatherUrl;
         }
 
         private const string DefaultCalDavUrl = "https://caldav.yandex.ru/";
+        private const string DefaultWeatherUrl = "https://wttr.in/";
 
         private static string SettingsPath => AppPaths.SettingsPath;
 
@@ -140,6 +142,13 @@ namespace CalendarWidget
             set { lock (_lock) _data.CalDavUrl = NormalizeUrl(value, DefaultCalDavUrl); }
         }
 
+        /// <summary>Адрес сервиса погоды (wttr.in); пусто — адрес по умолчанию.</summary>
+        public static string WeatherUrl
+        {
+            get { lock (_lock) return NormalizeUrl(_data.WeatherUrl, DefaultWeatherUrl); }
+            set { lock (_lock) _data.WeatherUrl = NormalizeUrl(value, DefaultWeatherUrl); }
+        }
+
         /// <summary>
         /// Ids match case-insensitively. An unknown id falls back to ColorScheme.All[0], so that
         /// list must not be empty.
@@ -206,6 +215,7 @@ namespace CalendarWidget
             _data.ListFontSize = NormalizeListFontSize(loaded.ListFontSize);
             _data.ListDensity = Math.Clamp(loaded.ListDensity, 0, 2);
             _data.CalDavUrl = NormalizeUrl(loaded.CalDavUrl, DefaultCalDavUrl);
+            _data.WeatherUrl = NormalizeUrl(loaded.WeatherUrl, DefaultWeatherUrl);
         }
 
         public static void Save()

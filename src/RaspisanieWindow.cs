@@ -269,9 +269,11 @@ namespace CalendarWidget
         private readonly Grid _root;
         private readonly ComboBox _filterCombo;
         private readonly TextBlock _statusText;
+        private readonly TextBlock _weatherText;
         private readonly StackPanel _listPanel;
         private readonly DispatcherQueueTimer _refreshTimer;
         private readonly DispatcherQueueTimer _tickTimer;
+        private readonly DispatcherQueueTimer _weatherTimer;
         private List<CalendarEvent> _events = new();
         private bool _fetching;
         /// <summary>Reminders already played, by event and due moment, so a re-fetch does not repeat them.</summary>
@@ -305,6 +307,8 @@ namespace CalendarWidget
             controls.Children.Add(_filterCombo);
             controls.Children.Add(settingsButton);
             header.Children.Add(controls);
+            _weatherText = new TextBlock { Text = "Погода: …" };
+            header.Children.Add(_weatherText);
             _statusText = new TextBlock { Opacity = 0.8, TextWrapping = TextWrapping.Wrap };
             header.Children.Add(_statusText);
 
@@ -339,6 +343,9 @@ namespace CalendarWidget
                 Render();
             };
             _tickTimer.Start();
+            _weatherTimer = DispatcherQueue.CreateTimer();
+            _weatherTimer.Tick += async (_, _) => await RefreshWeatherAsync();
+            RestartWeatherTimer();
 
             AppSettings.SettingsSaved += OnSettingsSaved;
             Closed += (_, _) =>
@@ -346,8 +353,10 @@ namespace CalendarWidget
                 AppSettings.SettingsSaved -= OnSettingsSaved;
                 _refreshTimer.Stop();
                 _tickTimer.Stop();
+                _weatherTimer.Stop();
             };
             _ = RefreshAsync();
+            _ = RefreshWeatherAsync();
         }
 
         /// <summary>The event starts within the next 5 minutes (an event already started is not "soon").</summary>
@@ -432,8 +441,10 @@ namespace CalendarWidget
                     _filterCombo.SelectedIndex = (int)AppSettings.EventFilter;
                 ApplyLook();
                 Render();
-                // The credentials may have changed with the settings.
+                // The credentials, the city and the weather interval may have changed with the settings.
                 _ = RefreshAsync();
+                RestartWeatherTimer();
+                _ = RefreshWeatherAsync();
             });
         }
 
@@ -470,6 +481,19 @@ namespace CalendarWidget
             {
                 _fetching = false;
             }
+        }
+
+        private void RestartWeatherTimer()
+        {
+            _weatherTimer.Stop();
+            _weatherTimer.Interval = TimeSpan.FromMinutes(AppSettings.WeatherRefreshMinutes);
+            _weatherTimer.Start();
+        }
+
+        private async Task RefreshWeatherAsync()
+        {
+            var weather = await WeatherService.GetCurrentAsync(AppSettings.WeatherCity);
+            _weatherText.Text = "Погода: " + (weather ?? "нет данных");
         }
 
         private void Render()

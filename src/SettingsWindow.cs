@@ -76,12 +76,10 @@ public sealed class SettingsWindow : Window
             Minimum = 0.5,
             Maximum = 1.0,
             StepFrequency = 0.05,
-            Value = AppSettings.Opacity,
             Margin = new Thickness(0, 0, 12, 0)
         };
         _opacityValueText = new TextBlock
         {
-            Text = $"{(int)(AppSettings.Opacity * 100)}%",
             VerticalAlignment = VerticalAlignment.Center,
             MinWidth = 36
         };
@@ -108,11 +106,6 @@ public sealed class SettingsWindow : Window
             DisplayMemberPath = "Name",
             ItemsSource = ColorScheme.All.ToList()
         };
-        var currentScheme = AppSettings.GetScheme();
-        // Matched by Id rather than by reference, because GetScheme may return a different
-        // instance than the ones in ColorScheme.All. An unknown Id falls back to the first scheme,
-        // so the combo is never empty.
-        _schemeComboBox.SelectedItem = ColorScheme.All.FirstOrDefault(s => s.Id == currentScheme.Id) ?? ColorScheme.All[0];
         panel.Children.Add(_schemeComboBox);
 
         var uiLabel = new TextBlock { Text = "Интерфейс", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
@@ -121,7 +114,6 @@ public sealed class SettingsWindow : Window
         _darkThemeBox = new CheckBox
         {
             Content = "Тёмная тема (отдельно от цветовой схемы)",
-            IsChecked = AppSettings.UseDarkTheme,
             Margin = new Thickness(0, 0, 0, 8)
         };
         panel.Children.Add(_darkThemeBox);
@@ -129,7 +121,6 @@ public sealed class SettingsWindow : Window
         _alwaysOnTopBox = new CheckBox
         {
             Content = "Поверх всех окон",
-            IsChecked = AppSettings.AlwaysOnTop,
             Margin = new Thickness(0, 0, 0, 12)
         };
         panel.Children.Add(_alwaysOnTopBox);
@@ -140,7 +131,6 @@ public sealed class SettingsWindow : Window
         _fontSizeCombo.Items.Add(new ComboBoxItem { Content = "Мелкий (12)", Tag = 12 });
         _fontSizeCombo.Items.Add(new ComboBoxItem { Content = "Обычный (14)", Tag = 14 });
         _fontSizeCombo.Items.Add(new ComboBoxItem { Content = "Крупный (16)", Tag = 16 });
-        SelectComboByTag(_fontSizeCombo, AppSettings.ListFontSize);
         panel.Children.Add(_fontSizeCombo);
 
         var densityLabel = new TextBlock { Text = "Плотность списка", Margin = new Thickness(0, 0, 0, 6) };
@@ -149,7 +139,6 @@ public sealed class SettingsWindow : Window
         _densityCombo.Items.Add(new ComboBoxItem { Content = "Компактно", Tag = 0 });
         _densityCombo.Items.Add(new ComboBoxItem { Content = "Обычно", Tag = 1 });
         _densityCombo.Items.Add(new ComboBoxItem { Content = "Просторно", Tag = 2 });
-        SelectComboByTag(_densityCombo, AppSettings.ListDensity);
         panel.Children.Add(_densityCombo);
 
         var soundLabel = new TextBlock { Text = "Звуковые сигналы", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
@@ -158,14 +147,13 @@ public sealed class SettingsWindow : Window
         _soundsEnabledBox = new CheckBox
         {
             Content = "Включить звуки",
-            IsChecked = AppSettings.SoundsEnabled,
             Margin = new Thickness(0, 0, 0, 12)
         };
         panel.Children.Add(_soundsEnabledBox);
 
-        _soonSoundCombo = CreateSoundRow("Звук: скоро начнётся", AppSettings.SoonSoundId, panel);
-        _organizerSoundCombo = CreateSoundRow("Звук: моя задача", AppSettings.OrganizerSoundId, panel);
-        _participantSoundCombo = CreateSoundRow("Звук: задача участника", AppSettings.ParticipantSoundId, panel);
+        _soonSoundCombo = CreateSoundRow("Звук: скоро начнётся", panel);
+        _organizerSoundCombo = CreateSoundRow("Звук: моя задача", panel);
+        _participantSoundCombo = CreateSoundRow("Звук: задача участника", panel);
 
         _soundTestStatus = new TextBlock
         {
@@ -183,10 +171,6 @@ public sealed class SettingsWindow : Window
             ItemsSource = new[] { 5, 15, 30, 60 },
             Margin = new Thickness(0, 0, 0, 16)
         };
-        // SelectedItem is set to the int itself. A stored value outside 5/15/30/60 leaves nothing
-        // selected, and OkButton_Click then keeps the old interval because the pattern match
-        // fails.
-        _weatherRefreshCombo.SelectedItem = AppSettings.WeatherRefreshMinutes;
         panel.Children.Add(_weatherRefreshCombo);
 
         var cityLabel = new TextBlock { Text = "Город для погоды", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
@@ -194,7 +178,6 @@ public sealed class SettingsWindow : Window
 
         _weatherCityBox = new TextBox
         {
-            Text = AppSettings.WeatherCity,
             PlaceholderText = "Авто по IP (оставьте пустым)",
             Margin = new Thickness(0, 0, 0, 16)
         };
@@ -266,6 +249,46 @@ public sealed class SettingsWindow : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
         Content = scroll;
+        ShowSettings();
+    }
+
+    /// <summary>
+    /// Puts the current AppSettings into the controls: at start, and again after an import, so that
+    /// OK writes the imported values back rather than the ones shown before.
+    /// </summary>
+    private void ShowSettings()
+    {
+        _opacitySlider.Value = AppSettings.Opacity;
+        _opacityValueText.Text = $"{(int)(AppSettings.Opacity * 100)}%";
+
+        var currentScheme = AppSettings.GetScheme();
+        // Matched by Id rather than by reference, because GetScheme may return a different
+        // instance than the ones in ColorScheme.All. An unknown Id falls back to the first scheme,
+        // so the combo is never empty.
+        _schemeComboBox.SelectedItem = ColorScheme.All.FirstOrDefault(s => s.Id == currentScheme.Id) ?? ColorScheme.All[0];
+
+        _darkThemeBox.IsChecked = AppSettings.UseDarkTheme;
+        _alwaysOnTopBox.IsChecked = AppSettings.AlwaysOnTop;
+        SelectComboByTag(_fontSizeCombo, AppSettings.ListFontSize);
+        SelectComboByTag(_densityCombo, AppSettings.ListDensity);
+
+        _soundsEnabledBox.IsChecked = AppSettings.SoundsEnabled;
+        SelectSoundPreset(_soonSoundCombo, AppSettings.SoonSoundId);
+        SelectSoundPreset(_organizerSoundCombo, AppSettings.OrganizerSoundId);
+        SelectSoundPreset(_participantSoundCombo, AppSettings.ParticipantSoundId);
+
+        // SelectedItem is set to the int itself. A stored value outside 5/15/30/60 leaves nothing
+        // selected, and OkButton_Click then keeps the old interval because the pattern match
+        // fails.
+        _weatherRefreshCombo.SelectedItem = AppSettings.WeatherRefreshMinutes;
+        _weatherCityBox.Text = AppSettings.WeatherCity;
+    }
+
+    private static void SelectSoundPreset(ComboBox combo, string selectedId)
+    {
+        // Same Id-based matching as the colour scheme. An unknown or null id selects the first
+        // preset, so the Test button always has something to play.
+        combo.SelectedItem = SoundPreset.All.FirstOrDefault(s => s.Id == selectedId) ?? SoundPreset.All[0];
     }
 
     private static void SelectComboByTag(ComboBox combo, object tag)
@@ -331,11 +354,11 @@ public sealed class SettingsWindow : Window
                 return;
 
             var json = await Windows.Storage.FileIO.ReadTextAsync(file);
-            // Import writes into AppSettings, but the controls in this window are not refreshed.
-            // Pressing OK afterwards writes the controls' current values back over the imported
-            // ones.
+            // Import writes into AppSettings, and the controls are refreshed from it, so pressing
+            // OK afterwards keeps the imported values. Credentials are not in the file.
             if (AppSettings.TryImportSettingsJson(json, out var error))
             {
+                ShowSettings();
                 _importExportStatus.Text = "Настройки импортированы. Нажмите OK или продолжите редактирование.";
             }
             else
@@ -415,7 +438,7 @@ public sealed class SettingsWindow : Window
     /// Adds a label and a combo-plus-Test row to the panel and returns the combo. OkButton_Click
     /// reads the selection from it later.
     /// </summary>
-    private ComboBox CreateSoundRow(string label, string selectedId, Panel panel)
+    private ComboBox CreateSoundRow(string label, Panel panel)
     {
         panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 0, 0, 6) });
 
@@ -430,10 +453,6 @@ public sealed class SettingsWindow : Window
             MinWidth = 180,
             Margin = new Thickness(0, 0, 8, 0)
         };
-        // Same Id-based matching as the colour scheme. An unknown or null id selects the first
-        // preset, so the Test button always has something to play.
-        combo.SelectedItem = SoundPreset.All.FirstOrDefault(s => s.Id == selectedId) ?? SoundPreset.All[0];
-
         var testButton = new Button { Content = "Тест", MinWidth = 64 };
         testButton.Click += (_, _) =>
         {

@@ -410,13 +410,13 @@ namespace CalendarWidget
         private async Task MoveEventAsync(CalendarEvent ev, TimeSpan offset)
         {
             var (email, password) = CredentialsService.Load();
-            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password) || ev.EventUri == null)
+            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
             {
                 _statusText.Text = "Введите логин и пароль приложения в «Настройки».";
                 return;
             }
 
-            var (success, error) = await _calendarService.UpdateEventTimesAsync(email, password, ev.EventUri, offset);
+            var (success, error) = await _calendarService.UpdateEventTimesAsync(email, password, ev.EventUri!, offset);
             if (success)
             {
                 await RefreshAsync();

@@ -59,7 +59,7 @@ public class CalDavTests : IDisposable
             ("Ночь", today.AddHours(-1)), ("Каждый день", today.AddHours(8)), ("Сегодня", today.AddHours(10)),
             ("Другой календарь", today.AddHours(15)), ("Каждый день", today.AddDays(1).AddHours(8)), ("Завтра", today.AddDays(1).AddHours(9))
         }, events!.Select(e => (e.Summary, e.Start)));
-        var mine = events.Single(e => e.Summary == "Сегодня");
+        var mine = events!.Single(e => e.Summary == "Сегодня");
         Assert.Equal((Uri("today.ics"), true, "Каб. 5", today.AddHours(11)), (mine.EventUri, mine.IsOrganizer, mine.Location, mine.End));
         Assert.False(events.Single(e => e.Summary == "Завтра").IsOrganizer);
         Assert.Null(events.Single(e => e.Summary == "Другой календарь").EventUri);
@@ -83,7 +83,7 @@ public class CalDavTests : IDisposable
         var (success, error) = await new CalendarService().UpdateEventTimesAsync(Login, Password, Uri("today.ics"), TimeSpan.FromMinutes(15));
 
         Assert.True(success, error);
-        var stored = Ical.Net.Calendar.Load(File.ReadAllText(Path.Combine(_folder, "events-123", "today.ics"))).Events.Single();
+        var stored = Ical.Net.Calendar.Load(File.ReadAllText(Path.Combine(_folder, "events-123", "today.ics")))!.Events.Single();
         var today = DateTime.Today;
         Assert.Equal(today.AddHours(10.25).ToUniversalTime(), stored.Start!.AsUtc);
         Assert.Equal(today.AddHours(11.25).ToUniversalTime(), stored.End!.AsUtc);

@@ -61,8 +61,8 @@ public class CalDavTests : IDisposable
         }, events!.Select(e => (e.Summary, e.Start)));
         var mine = events!.Single(e => e.Summary == "Сегодня");
         Assert.Equal((Uri("today.ics"), true, "Каб. 5", today.AddHours(11)), (mine.EventUri, mine.IsOrganizer, mine.Location, mine.End));
-        Assert.False(events.Single(e => e.Summary == "Завтра").IsOrganizer);
-        Assert.Null(events.Single(e => e.Summary == "Другой календарь").EventUri);
+        Assert.False(events!.Single(e => e.Summary == "Завтра").IsOrganizer);
+        Assert.Null(events!.Single(e => e.Summary == "Другой календарь").EventUri);
         Assert.Contains("PROPFIND+GET", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "raspisanie_caldav_log.txt")));
     }
 

@@ -409,12 +409,8 @@ namespace CalendarWidget
         /// </summary>
         private async Task MoveEventAsync(CalendarEvent ev, TimeSpan offset)
         {
-            var (email, password) = CredentialsService.Load();
-            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
-            {
-                _statusText.Text = "Введите логин и пароль приложения в «Настройки».";
+            if (LoadCredentialsOrAsk() is not var (email, password))
                 return;
-            }
 
             var (success, error) = await _calendarService.UpdateEventTimesAsync(email, password, ev.EventUri!, offset);
             if (success)
@@ -448,16 +444,20 @@ namespace CalendarWidget
             });
         }
 
+        /// <summary>The stored credentials; without both, null, and the status line asks for them.</summary>
+        private (string Email, string Password)? LoadCredentialsOrAsk()
+        {
+            var (email, password) = CredentialsService.Load();
+            if (!string.IsNullOrEmpty(email) && !string.IsNullOrEmpty(password))
+                return (email, password);
+            _statusText.Text = "Введите логин и пароль приложения в «Настройки».";
+            return null;
+        }
+
         private async Task RefreshAsync()
         {
-            if (_fetching)
+            if (_fetching || LoadCredentialsOrAsk() is not var (email, password))
                 return;
-            var (email, password) = CredentialsService.Load();
-            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
-            {
-                _statusText.Text = "Введите логин и пароль приложения в «Настройки».";
-                return;
-            }
 
             _fetching = true;
             try

@@ -46,7 +46,7 @@ public class CalendarService
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", auth);
             var path = principalPath.TrimStart('/');
             var propFind = @"<?xml version=""1.0"" encoding=""UTF-8""?>
-<d:propfind xmlns:d=""urn:DAV"" xmlns:c=""urn:ietf:params:xml:ns:caldav"">
+<d:propfind xmlns:d=""DAV:"" xmlns:c=""urn:ietf:params:xml:ns:caldav"">
   <d:prop>
     <c:calendar-home-set />
   </d:prop>
@@ -73,7 +73,7 @@ public class CalendarService
             Log($"Calendar-home-set: {homePath}");
 
             var propFind2 = @"<?xml version=""1.0"" encoding=""UTF-8""?>
-<d:propfind xmlns:d=""urn:DAV"" xmlns:c=""urn:ietf:params:xml:ns:caldav"">
+<d:propfind xmlns:d=""DAV:"" xmlns:c=""urn:ietf:params:xml:ns:caldav"">
   <d:prop>
     <d:resourcetype />
     <d:displayname />
@@ -127,7 +127,7 @@ public class CalendarService
         try
         {
             var body = @"<?xml version=""1.0"" encoding=""UTF-8""?>
-<d:propfind xmlns:d=""urn:DAV"">
+<d:propfind xmlns:d=""DAV:"">
   <d:prop>
     <d:getcontenttype />
     <d:resourcetype />

@@ -1,8 +1,9 @@
 // Stand-in for Yandex's CalDAV server (it cannot be reached here): an HttpListener on 127.0.0.1 with
 // Yandex's layout — principal /principals/users/{login}/, calendar-home-set /calendars/{login}/, one
 // collection per subfolder of the data folder, one .ics resource per file in it. Basic auth is checked;
-// PROPFIND answers by path and Depth whatever the request body names; GET sends an ETag; PUT honours
-// If-Match (412 on a stale tag) and writes the new body to the file.
+// PROPFIND answers by path and Depth (a body whose root is not a DAV: propfind gets 400, as a real
+// server refuses it); GET sends an ETag; PUT honours If-Match (412 on a stale tag) and writes the new
+// body to the file.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -85,6 +86,9 @@ public sealed class CalDavServer : IDisposable
         var file = ResourceFile(path);
         switch (req.HttpMethod)
         {
+            case "PROPFIND" when !IsPropFindBody(req):
+                Send(resp, 400, "text/plain", "The request body must be a DAV: propfind element");
+                return null;
             case "PROPFIND":
                 var responses = PropFind(path, req.Headers["Depth"] == "0" ? 0 : 1);
                 if (responses == null)
@@ -120,6 +124,14 @@ public sealed class CalDavServer : IDisposable
                 resp.StatusCode = req.HttpMethod is "GET" or "PUT" ? 404 : 405;
                 return null;
         }
+    }
+
+    /// <summary>An empty body (all properties) or an XML body whose root is {DAV:}propfind.</summary>
+    private static bool IsPropFindBody(HttpListenerRequest req)
+    {
+        using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
+        var body = reader.ReadToEnd();
+        return string.IsNullOrWhiteSpace(body) || XDocument.Parse(body).Root?.Name == D + "propfind";
     }
 
     /// <summary>The responses for a path at a depth; null for an unknown path.</summary>

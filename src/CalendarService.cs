@@ -533,9 +533,9 @@ public class CalendarService
                 {
                     var s = ev.Start.Value;
                     var newStart = s + offset;
-                    // With several events in the resource, the last shifted start is the one
-                    // checked after the PUT.
-                    expectedNewStart = newStart;
+                    // With several events in the resource, the first one's shifted start is the
+                    // one checked after the PUT, against the first event read back.
+                    expectedNewStart ??= newStart;
                     // The new CalDateTime is created from the shifted value in the original TZID,
                     // so it keeps the same zone.
                     var newStartDt = new CalDateTime(newStart, ev.Start.TzId);
@@ -547,6 +547,10 @@ public class CalendarService
                     var newEnd = new CalDateTime(ev.End.Value + offset, ev.End.TzId);
                     ev.End = newEnd;
                 }
+                // An overridden instance names the occurrence it replaces; that moves with the
+                // series, or the override no longer matches any occurrence and is lost.
+                if (ev.RecurrenceId != null)
+                    ev.RecurrenceId = new CalDateTime(ev.RecurrenceId.Value + offset, ev.RecurrenceId.TzId);
             }
 
             var serializer = new Ical.Net.Serialization.CalendarSerializer();

@@ -547,10 +547,13 @@ public class CalendarService
                     var newEnd = new CalDateTime(ev.End.Value + offset, ev.End.TzId);
                     ev.End = newEnd;
                 }
-                // An overridden instance names the occurrence it replaces; that moves with the
-                // series, or the override no longer matches any occurrence and is lost.
+                // An overridden instance names the occurrence it replaces, and EXDATE the ones
+                // cancelled; they move with the series, or they no longer match its occurrences.
                 if (ev.RecurrenceId != null)
                     ev.RecurrenceId = new CalDateTime(ev.RecurrenceId.Value + offset, ev.RecurrenceId.TzId);
+                var exceptionDates = ev.ExceptionDates.GetAllDates().ToList();
+                ev.ExceptionDates.Clear();
+                ev.ExceptionDates.AddRange(exceptionDates.Select(d => new CalDateTime(d.Value + offset, d.TzId)));
             }
 
             var serializer = new Ical.Net.Serialization.CalendarSerializer();

@@ -94,7 +94,7 @@ public class CalDavTests : IDisposable
     {
         var start = DateTime.Today.AddHours(12);
         var moved = start.AddDays(1);
-        Ics("events-123", "series.ics", "Серия", start, start.AddHours(1), "RRULE:FREQ=DAILY\r\nEND:VEVENT\r\nBEGIN:VEVENT\r\n" +
+        Ics("events-123", "series.ics", "Серия", start, start.AddHours(1), $"RRULE:FREQ=DAILY\r\nEXDATE:{start.AddDays(2).ToUniversalTime():yyyyMMddTHHmmssZ}\r\nEND:VEVENT\r\nBEGIN:VEVENT\r\n" +
             $"UID:series.ics\r\nDTSTAMP:20260101T000000Z\r\nRECURRENCE-ID:{moved.ToUniversalTime():yyyyMMddTHHmmssZ}\r\n" +
             $"DTSTART:{moved.AddHours(2).ToUniversalTime():yyyyMMddTHHmmssZ}\r\nDTEND:{moved.AddHours(3).ToUniversalTime():yyyyMMddTHHmmssZ}\r\n");
 
@@ -104,6 +104,7 @@ public class CalDavTests : IDisposable
         var stored = Ical.Net.Calendar.Load(File.ReadAllText(Path.Combine(_folder, "events-123", "series.ics")))!.Events;
         Assert.Equal(new[] { start.AddMinutes(15), moved.AddHours(2).AddMinutes(15) }, stored.Select(e => e.Start!.AsUtc.ToLocalTime()));
         Assert.Equal(moved.AddMinutes(15), stored[1].RecurrenceId!.AsUtc.ToLocalTime());
+        Assert.Equal(start.AddDays(2).AddMinutes(15), stored[0].ExceptionDates.GetAllDates().Single().AsUtc.ToLocalTime());
     }
 
     [Fact]

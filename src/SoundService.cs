@@ -92,11 +92,13 @@ public static class SoundService
     {
         try
         {
-            // Return values are ignored here: a failing Beep that does not throw ends silently,
-            // and only an exception reaches MessageBeep.
-            _ = Beep(1000, 180);
+            // A Beep that returns false has failed as surely as one that throws, so both reach
+            // MessageBeep.
+            if (!Beep(1000, 180))
+                throw new System.ComponentModel.Win32Exception();
             Thread.Sleep(40);
-            _ = Beep(1200, 180);
+            if (!Beep(1200, 180))
+                throw new System.ComponentModel.Win32Exception();
         }
         catch
         {

@@ -549,8 +549,8 @@ public class CalendarService
                 }
                 // An overridden instance names the occurrence it replaces, and EXDATE the ones
                 // cancelled; they move with the series, or they no longer match its occurrences.
-                if (ev.RecurrenceId != null)
-                    ev.RecurrenceId = new CalDateTime(ev.RecurrenceId.Value + offset, ev.RecurrenceId.TzId);
+                if (ev.RecurrenceIdentifier is { } recurrenceId)
+                    ev.RecurrenceIdentifier = new RecurrenceIdentifier(new CalDateTime(recurrenceId.StartTime.Value + offset, recurrenceId.StartTime.TzId), recurrenceId.Range);
                 var exceptionDates = ev.ExceptionDates.GetAllDates().ToList();
                 ev.ExceptionDates.Clear();
                 ev.ExceptionDates.AddRange(exceptionDates.Select(d => new CalDateTime(d.Value + offset, d.TzId)));

@@ -101,10 +101,10 @@ public class CalDavTests : IDisposable
         var (success, error) = await new CalendarService().UpdateEventTimesAsync(Login, Password, Uri("series.ics"), TimeSpan.FromMinutes(15));
 
         Assert.True(success, error);
-        var stored = Ical.Net.Calendar.Load(File.ReadAllText(Path.Combine(_folder, "events-123", "series.ics")))!.Events!;
+        var stored = Ical.Net.Calendar.Load(File.ReadAllText(Path.Combine(_folder, "events-123", "series.ics")))!.Events;
         Assert.Equal(new[] { start.AddMinutes(15), moved.AddHours(2).AddMinutes(15) }, stored.Select(e => e.Start!.AsUtc.ToLocalTime()));
-        Assert.Equal(moved.AddMinutes(15), stored[1].RecurrenceIdentifier!.StartTime.AsUtc.ToLocalTime());
-        Assert.Equal(start.AddDays(2).AddMinutes(15), stored[0].ExceptionDates.GetAllDates().Single().AsUtc.ToLocalTime());
+        Assert.Equal(moved.AddMinutes(15), stored.Last().RecurrenceIdentifier!.StartTime.AsUtc.ToLocalTime());
+        Assert.Equal(start.AddDays(2).AddMinutes(15), stored.First().ExceptionDates.GetAllDates().Single().AsUtc.ToLocalTime());
     }
 
     [Fact]

@@ -218,16 +218,19 @@ namespace CalendarWidget
             _data.WeatherUrl = NormalizeUrl(loaded.WeatherUrl, DefaultWeatherUrl);
         }
 
-        public static void Save()
+        /// <summary>False when the file could not be written.</summary>
+        public static bool Save()
         {
             lock (_lock)
             {
+                var written = false;
                 try
                 {
                     // Always writes the new file name, even if settings were read from a legacy
                     // file. After the first save, the legacy file is no longer read.
                     var json = JsonConvert.SerializeObject(_data, Formatting.Indented);
                     File.WriteAllText(AppPaths.PreferredPath("raspisanie_settings.json"), json, System.Text.Encoding.UTF8);
+                    written = true;
                     // Raised only after a successful write, while _lock is still held. An
                     // exception from a handler is swallowed along with write errors.
                     SettingsSaved?.Invoke();
@@ -235,6 +238,7 @@ namespace CalendarWidget
                 catch
                 {
                 }
+                return written;
             }
         }
         public static string ExportSettingsJson()
@@ -269,8 +273,12 @@ namespace CalendarWidget
                 }
 
                 // Persists immediately and raises SettingsSaved, so listeners see the imported
-                // values.
-                Save();
+                // values; a file that cannot be written fails the import.
+                if (!Save())
+                {
+                    error = "Не удалось записать файл настроек.";
+                    return false;
+                }
                 return true;
             }
             catch (Exception ex)

@@ -26,8 +26,7 @@ public static class Program
     public static void Main(string[] args)
     {
         // Стартовый файл лога ошибок.
-        var baseDir = AppContext.BaseDirectory;
-        var fallbackPath = AppPaths.ErrorLogPath;
+        var errorLogPath = AppPaths.ErrorLogPath;
 
         void WriteError(string stage, string content)
         {
@@ -35,7 +34,7 @@ public static class Program
             {
                 // Overwrites rather than appends, so the log only ever holds the most recent
                 // failure.
-                File.WriteAllText(fallbackPath, $"[{DateTime.Now:O}] {stage}\r\n{content}", Encoding.UTF8);
+                File.WriteAllText(errorLogPath, $"[{DateTime.Now:O}] {stage}\r\n{content}", Encoding.UTF8);
             }
             catch
             {
@@ -53,7 +52,7 @@ public static class Program
                 WriteError("Bootstrap.TryInitialize", $"HRESULT=0x{hr:X8}\r\n{msg}");
                 try
                 {
-                    MessageBoxW(nint.Zero, msg + "\n\nПодробности: " + fallbackPath, "Расписание — ошибка", MB_ICONERROR);
+                    MessageBoxW(nint.Zero, msg + "\n\nПодробности: " + errorLogPath, "Расписание — ошибка", MB_ICONERROR);
                 }
                 catch { /* MessageBox */ }
                 return;
@@ -73,11 +72,10 @@ public static class Program
         }
         catch (Exception ex)
         {
-            var full = ex.ToString();
-            WriteError("Application.Start или позже", full);
+            WriteError("Application.Start или позже", ex.ToString());
             try
             {
-                MessageBoxW(nint.Zero, "Ошибка запуска приложения.\n\nПодробности записаны в:\n" + fallbackPath + "\n\n" + ex.Message, "Расписание — ошибка", MB_ICONERROR);
+                MessageBoxW(nint.Zero, "Ошибка запуска приложения.\n\nПодробности записаны в:\n" + errorLogPath + "\n\n" + ex.Message, "Расписание — ошибка", MB_ICONERROR);
             }
             catch { /* MessageBox */ }
             // Rethrows after logging so the process still ends with the original exception and

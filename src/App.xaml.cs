@@ -49,9 +49,8 @@ namespace CalendarWidget
         private static void ShowErrorBox(string message, string path)
         {
             // A zero owner handle gives a standalone box, so it still shows when no window exists.
-            // 0x10 is MB_ICONERROR.
             MessageBoxW(IntPtr.Zero, message + "\n\nПодробности в: " + path, "Расписание",
-                0x00000010u);
+                Program.MB_ICONERROR);
         }
 
         protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)

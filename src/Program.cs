@@ -17,7 +17,7 @@ public static class Program
     /// </summary>
     private const uint WindowsAppSDK_MajorMinor = 0x00010008; // 1.8 — как в .csproj (Windows App SDK Runtime 1.8)
     private const uint MB_OK = 0x00000000;
-    private const uint MB_ICONERROR = 0x00000010;
+    internal const uint MB_ICONERROR = 0x00000010;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
     private static extern int MessageBoxW(nint hWnd, string lpText, string lpCaption, uint uType);

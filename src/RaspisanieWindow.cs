@@ -57,12 +57,12 @@ namespace CalendarWidget
         /// Card colours are recomputed from the window colour on every read, so changing
         /// WindowR/G/B also shifts all three card colours.
         /// </summary>
-        public Windows.UI.Color CardOrganizerColor => EnhanceBy50Percent(WindowColor, ColorHelper.FromArgb(255, CardOrganizerR, CardOrganizerG, CardOrganizerB));
-        public Windows.UI.Color CardParticipantColor => EnhanceBy50Percent(WindowColor, ColorHelper.FromArgb(255, CardParticipantR, CardParticipantG, CardParticipantB));
-        public Windows.UI.Color CardSoonColor => EnhanceBy50Percent(WindowColor, ColorHelper.FromArgb(255, CardSoonR, CardSoonG, CardSoonB));
+        public Windows.UI.Color CardOrganizerColor => EnhanceTwofold(WindowColor, ColorHelper.FromArgb(255, CardOrganizerR, CardOrganizerG, CardOrganizerB));
+        public Windows.UI.Color CardParticipantColor => EnhanceTwofold(WindowColor, ColorHelper.FromArgb(255, CardParticipantR, CardParticipantG, CardParticipantB));
+        public Windows.UI.Color CardSoonColor => EnhanceTwofold(WindowColor, ColorHelper.FromArgb(255, CardSoonR, CardSoonG, CardSoonB));
 
-        /// <summary>Усиливает заготовку в 2 раза относительно фона: result = background + 2 × (source − background). Золотого сечения не используется.</summary>
-        private static Windows.UI.Color EnhanceBy50Percent(Windows.UI.Color background, Windows.UI.Color source)
+        /// <summary>Усиливает заготовку в 2 раза относительно фона: result = background + 2 × (source − background).</summary>
+        private static Windows.UI.Color EnhanceTwofold(Windows.UI.Color background, Windows.UI.Color source)
         {
             byte Channel(byte bg, byte src)
             {
@@ -70,7 +70,7 @@ namespace CalendarWidget
                 // Doubles the distance of the card colour from the window colour per channel.
                 // Example for the light scheme's organizer red: bg 249, src 232, diff −17, value
                 // 249 − 34 = 215.
-                int value = bg + (int)(diff * 2.0);
+                int value = bg + diff * 2;
                 // Clamping is needed because doubling can push a channel past the byte range, e.g.
                 // dark "soon" red: 45 + 2 × 35 = 115 stays, but a source of 200 over bg 60 would
                 // give 340 and clamp to 255.

@@ -184,11 +184,11 @@ public class CalendarService
                         try
                         {
                             if (occ.Source is not Ical.Net.CalendarComponents.CalendarEvent ev) continue;
-                            var start = AsSystemLocal(occ.Period.StartTime) ?? default;
+                            var start = AsUtcUnlessFloating(occ.Period.StartTime) ?? default;
                             // The end falls back through the occurrence end, the event end and
                             // finally the event start, so an event with no end is treated as zero
                             // length.
-                            var end = AsSystemLocal(occ.Period.EffectiveEndTime) ?? AsSystemLocal(ev.End) ?? AsSystemLocal(ev.Start) ?? default;
+                            var end = AsUtcUnlessFloating(occ.Period.EffectiveEndTime) ?? AsUtcUnlessFloating(ev.End) ?? AsUtcUnlessFloating(ev.Start) ?? default;
                             // An occurrence with no start time cannot be placed on a day and is
                             // skipped.
                             if (start == default) continue;
@@ -235,7 +235,7 @@ public class CalendarService
     /// <summary>
     /// A floating time (no TZID, no Z) is taken as system local time; any other is given in UTC.
     /// </summary>
-    private static DateTime? AsSystemLocal(CalDateTime? time)
+    private static DateTime? AsUtcUnlessFloating(CalDateTime? time)
         => time == null ? null : time.IsFloating ? DateTime.SpecifyKind(time.Value, DateTimeKind.Local) : time.AsUtc;
 
     /// <summary>
@@ -538,14 +538,12 @@ public class CalendarService
                     expectedNewStart ??= newStart;
                     // The new CalDateTime is created from the shifted value in the original TZID,
                     // so it keeps the same zone.
-                    var newStartDt = new CalDateTime(newStart, ev.Start.TzId);
-                    ev.Start = newStartDt;
+                    ev.Start = new CalDateTime(newStart, ev.Start.TzId);
                     Log($"UpdateEventTimes: DTSTART было {s:O} -> стало {newStart:O} (TzId={ev.Start.TzId})");
                 }
                 if (ev.End != null)
                 {
-                    var newEnd = new CalDateTime(ev.End.Value + offset, ev.End.TzId);
-                    ev.End = newEnd;
+                    ev.End = new CalDateTime(ev.End.Value + offset, ev.End.TzId);
                 }
                 // An overridden instance names the occurrence it replaces, and EXDATE the ones
                 // cancelled; they move with the series, or they no longer match its occurrences.
@@ -582,10 +580,10 @@ public class CalendarService
             {
                 // Some servers accept the PUT but keep the old time, so the event is read back and
                 // its start compared with the expected one.
-                var verifyReq = await client.GetAsync(eventUri);
-                if (verifyReq.IsSuccessStatusCode && expectedNewStart != null)
+                var verifyResp = await client.GetAsync(eventUri);
+                if (verifyResp.IsSuccessStatusCode && expectedNewStart != null)
                 {
-                    var verifyIcs = await verifyReq.Content.ReadAsStringAsync();
+                    var verifyIcs = await verifyResp.Content.ReadAsStringAsync();
                     var verifyCal = Ical.Net.Calendar.Load(verifyIcs);
                     var verifyEvent = verifyCal?.Events?.FirstOrDefault();
                     if (verifyEvent?.Start != null)

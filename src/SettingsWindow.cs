@@ -212,18 +212,18 @@ public sealed class SettingsWindow : Window
         });
         panel.Children.Add(new TextBlock
         {
-            Text = $"Расписание · v{AppInfo.VersionText}",
+            Text = $"{AppInfo.ProductName} · v{AppInfo.VersionText}",
             Margin = new Thickness(0, 0, 0, 4)
         });
         panel.Children.Add(new TextBlock
         {
-            Text = "Автор: Иван Петров",
+            Text = "Автор: " + AppInfo.AuthorName,
             Margin = new Thickness(0, 0, 0, 4)
         });
         var authorLink = new HyperlinkButton
         {
             Content = "author.example",
-            NavigateUri = new Uri("https://author.example/"),
+            NavigateUri = new Uri(AppInfo.AuthorUrl),
             Padding = new Thickness(0),
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 0, 0, 16)
@@ -384,8 +384,7 @@ public sealed class SettingsWindow : Window
         // credential with an empty string.
         if (string.IsNullOrEmpty(password))
         {
-            var cur = CredentialsService.Load();
-            password = cur.Password ?? "";
+            password = CredentialsService.Load().Password ?? "";
         }
 
         // Credentials are saved only when an email is given. A blank email leaves the stored

@@ -157,7 +157,7 @@ namespace CalendarWidget
 
     /// <summary>
     /// Сохранение учётных данных (Яндекс): шифрование через DPAPI (ProtectedData).
-    /// Основной путь — %LocalAppData%\Packages\{FamilyName}\LocalState; без identity — %LocalAppData%\CalendarWidget.
+    /// Файл лежит рядом с EXE (AppPaths.CredentialsPath).
     /// При отсутствии файла пароля читает из каталога exe: строка 1 — логин, строка 2 — пароль (старый формат).
     /// </summary>
     public static class CredentialsService
@@ -223,8 +223,7 @@ namespace CalendarWidget
         }
 
         /// <summary>
-        /// Сохраняет логин и пароль в зашифрованный файл (SafePath — при упакованном приложении в %LocalAppData%\Packages\...\LocalState).
-        /// Вызывать при запуске виджета.
+        /// Сохраняет логин и пароль в зашифрованный файл рядом с EXE.
         /// </summary>
         public static void Save(string email, string password)
         {
@@ -240,8 +239,7 @@ namespace CalendarWidget
                 // Writes to AppPaths.PreferredPath, while Load and HasStoredCredentials read
                 // AppPaths.CredentialsPath; both must resolve to the same file for a saved login
                 // to be found.
-                string pathToWrite = AppPaths.PreferredPath(CredentialsFileName);
-                File.WriteAllBytes(pathToWrite, cipher);
+                File.WriteAllBytes(AppPaths.PreferredPath(CredentialsFileName), cipher);
             }
             catch { }
         }

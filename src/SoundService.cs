@@ -64,7 +64,7 @@ public static class SoundService
                     // Frequency is clamped to 37..32767 Hz and duration to 90..600 ms, so a preset
                     // value outside that range still plays at the nearest limit rather than
                     // failing.
-                    var freq = Math.Clamp(f, 37, 32767);  // Console.Beep-diapason
+                    var freq = Math.Clamp(f, 37, 32767);  // диапазон Console.Beep
                     var dur = Math.Clamp(d, 90, 600);
                     // A false return from Beep means the tone did not play; the fallback runs once
                     // and the rest of the preset is skipped, so a sequence never mixes preset and
@@ -81,7 +81,7 @@ public static class SoundService
             }
             catch
             {
-                // На новых Windows / в упакованных сборках Beep может выть в исключение;
+                // На новых Windows / в упакованных сборках Beep может выбросить исключение;
                 // не роняем таймер предупреждений.
                 TryFallbackBeep();
             }

@@ -255,7 +255,7 @@ namespace CalendarWidget
         /// Invalid JSON leaves current settings unchanged and returns the parser message. A "null"
         /// document is reported as an empty file.
         /// </summary>
-        public static bool TryImportSettingsJson(string json, out string error)
+        public static bool TryImportSettingsJson(string json, out string? error)
         {
             error = null;
             try

@@ -527,6 +527,8 @@ public class CalendarService
             }
 
             DateTime? expectedNewStart = null;
+            // Each date is rebuilt from its shifted value in its own TZID, so it keeps the same zone.
+            CalDateTime Shifted(CalDateTime time) => new(time.Value + offset, time.TzId);
             foreach (var ev in cal.Events)
             {
                 if (ev.Start != null)
@@ -536,22 +538,20 @@ public class CalendarService
                     // With several events in the resource, the first one's shifted start is the
                     // one checked after the PUT, against the first event read back.
                     expectedNewStart ??= newStart;
-                    // The new CalDateTime is created from the shifted value in the original TZID,
-                    // so it keeps the same zone.
-                    ev.Start = new CalDateTime(newStart, ev.Start.TzId);
+                    ev.Start = Shifted(ev.Start);
                     Log($"UpdateEventTimes: DTSTART было {s:O} -> стало {newStart:O} (TzId={ev.Start.TzId})");
                 }
                 if (ev.End != null)
                 {
-                    ev.End = new CalDateTime(ev.End.Value + offset, ev.End.TzId);
+                    ev.End = Shifted(ev.End);
                 }
                 // An overridden instance names the occurrence it replaces, and EXDATE the ones
                 // cancelled; they move with the series, or they no longer match its occurrences.
                 if (ev.RecurrenceIdentifier is { } recurrenceId)
-                    ev.RecurrenceIdentifier = new RecurrenceIdentifier(new CalDateTime(recurrenceId.StartTime.Value + offset, recurrenceId.StartTime.TzId), recurrenceId.Range);
+                    ev.RecurrenceIdentifier = new RecurrenceIdentifier(Shifted(recurrenceId.StartTime), recurrenceId.Range);
                 var exceptionDates = ev.ExceptionDates.GetAllDates().ToList();
                 ev.ExceptionDates.Clear();
-                ev.ExceptionDates.AddRange(exceptionDates.Select(d => new CalDateTime(d.Value + offset, d.TzId)));
+                ev.ExceptionDates.AddRange(exceptionDates.Select(Shifted));
             }
 
             var serializer = new Ical.Net.Serialization.CalendarSerializer();
